@@ -8,7 +8,6 @@ using Topos.DatabaseTypes;
 using Topos.TPDataTier;
 using Topos.TPDBConnection;
 
-using PeldaRel.BSTier;
 using PeldaRel.Data;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;

@@ -30,10 +30,9 @@ namespace MelvoTor.Data
 			}
 			else 
 			{
-				// Append always goes through SaveNewFile, which copies when the dated name is new
-				// and otherwise adopts the existing file only while none has been created yet.
+				// Append never starts a new archive file: every file is appended to the last one.
 				if (mMonitorFileParams.NewArchFilename_Rate == MonitorFileParams.NewArchFilenameRate.Append)
-				{ SaveNewFile(fileToArchive); return; }				
+				{ AppendFile(fileToArchive); return; }				
 				else if (mMonitorFileParams.NewArchFilename_Rate == MonitorFileParams.NewArchFilenameRate.PerHour)
 				{ datum = mLastCreatedDataTime.AddHours(1); }
 				else if (mMonitorFileParams.NewArchFilename_Rate == MonitorFileParams.NewArchFilenameRate.PerDay)

@@ -6,7 +6,6 @@ using System.IO;
 
 using Sherpa.SherpaBSTier;
 
-using Topos.DBConnection;
 using Topos.ToposExceptions;
 
 namespace MelvoTor.Data

@@ -5,7 +5,6 @@ using System.IO;
 
 using Sherpa.SherpaBSTier;
 
-using Topos.DBConnection;
 using Topos.ToposExceptions;
 
 namespace MelvoTor.Data

@@ -3,8 +3,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 
-using Topos.Data;
-using Topos.Utilities;
 using Topos.ToposExceptions;
 
 using Sherpa.SherpaBSTier;

@@ -8,6 +8,7 @@ using Sherpa.DataTierInterface;
 using Sherpa.SherpaBSTier;
 using Topos.TPDataTier;
 using Topos.Utility;
+using MakeDataTable = LocalTPDataTier.MakeDataTbl;
 
 namespace MelvoTor.Data
 {
@@ -1162,6 +1163,8 @@ namespace MelvoTor.Data
 								_line = GetLine();
 						}
 					}
+					else
+						_line = GetLine();
 				}
 			}
 			catch(DataTierEndOfFile error1)

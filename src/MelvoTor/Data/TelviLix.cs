@@ -6,13 +6,9 @@ using System.Collections;
 using System.ComponentModel;
 using System.Drawing;
 
-using Topos.Data;
-using Topos.ErrHandling;
 using Topos.TPDataTier;
-using Topos.Utils;
 
 using LocalTPDataTier;
-using Sherpa.SherpaDataTier;
 
 using Infragistics.Win.UltraWinGrid;
 

@@ -4,8 +4,6 @@ using System.Collections;
 using System.IO;
 using System.Xml;
 
-using Melvavel.Common;
-using MelvavelUI.Common;
 
 namespace PeldaRel.Data
 {
