@@ -121,6 +121,8 @@ namespace ExampleHost
             MonitorBrowserParam query = (MonitorBrowserParam)bsTier.SetupParams;
             Console.WriteLine("Monitor browser {0}; query: singles {1}, include pictures {2}, filter '{3}'",
                 confirmed ? "confirmed" : "cancelled", query.SingleType, query.IncludePictures, query.FilterList.BuildDataViewFilters());
+            if (!confirmed)
+                return 0;
 
             monitor.SetupMonitor(false, 0, sampleCnt, settings);
             monitor.StartMonitoring();

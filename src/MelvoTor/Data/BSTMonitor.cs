@@ -923,6 +923,8 @@ namespace MelvoTor.Data
                     {
                         if(mFileParams.IsXML)
                             dlgSBD.ManualSelectKey = "SamplesID";
+                        else
+                            dlgSBD.ShowIncludePictures(false);   // the dialog was made before IsXML was known
 
                         Application.DoEvents();
                         dlgSBD.ShowDialog();

@@ -1126,6 +1126,7 @@ namespace MelvoTor.Data
 							if(firstSingleID == -1)
 							{
 								sampleIdx++;
+								mFileParams.LineCnt -= 1;   // the same line is looked at again for the next ID
 								continue;
 							}
 						}

@@ -283,6 +283,7 @@ namespace PeldaRel.Data
             // The new row gets its negative SamplesID now, so Measurements and Statistics can
             // stamp that key on their element and repeat rows before the sample row is added.
             mSampleData.NewRecord();
+            mElemNameHash.Clear();  // repeats of an earlier sample must not be linked to this one's element rows
             while (mReader.Read() && success && !reachedEnd)
             {
                 if (mReader.IsStartElement() && !mReader.IsEmptyElement)
@@ -905,40 +906,40 @@ namespace PeldaRel.Data
             catch(DataTierEndOfFile de) 
             {
                 if (mReader == null)
-                    throw new DataTierException("File parsing error", "Possible Cause: Attempt to parse incorrect file or file format has been modified "
+                    throw new DataTierException("File parsing error. File - " + Connection, "Possible Cause: Attempt to parse incorrect file or file format has been modified "
                         , de);
                 else
-                    throw new DataTierException(string.Format("File parsing error. Line - '{0}' Name - '{1}' Value - '{2}' ",
-                        mReader.LineNumber, mReader.Name, mReader.Value), "Possible Cause: Attempt to parse incorrect file or file format has been modified "
+                    throw new DataTierException(string.Format("File parsing error. File - {3} Line - '{0}' Name - '{1}' Value - '{2}' ",
+                        mReader.LineNumber, mReader.Name, mReader.Value, Connection), "Possible Cause: Attempt to parse incorrect file or file format has been modified "
                         , de);
             }
             catch(DataTierEndOfLine dl) 
             {
                 if (mReader == null)
-                    throw new DataTierException("File parsing error", "Possible Cause: Attempt to parse incorrect file or file format has been modified "
+                    throw new DataTierException("File parsing error. File - " + Connection, "Possible Cause: Attempt to parse incorrect file or file format has been modified "
                         , dl);
                 else
-                    throw new DataTierException(string.Format("File parsing error. Line - '{0}' Name - '{1}' Value - '{2}' ",
-                        mReader.LineNumber, mReader.Name, mReader.Value), "Possible Cause: Attempt to parse incorrect file or file format has been modified "
+                    throw new DataTierException(string.Format("File parsing error. File - {3} Line - '{0}' Name - '{1}' Value - '{2}' ",
+                        mReader.LineNumber, mReader.Name, mReader.Value, Connection), "Possible Cause: Attempt to parse incorrect file or file format has been modified "
                         , dl);
             }            
             catch(DataTierException x) 
             {
                 if (mReader == null)
-                    throw new DataTierException("File parsing error", "Possible Cause: Attempt to parse incorrect file or file format has been modified "
+                    throw new DataTierException("File parsing error. File - " + Connection, "Possible Cause: Attempt to parse incorrect file or file format has been modified "
                         , x);
                 else
-                    throw new DataTierException(string.Format("File parsing error. Line - '{0}' Name - '{1}' Value - '{2}' ",
-                        mReader.LineNumber, mReader.Name, mReader.Value), "Possible Cause: Attempt to parse incorrect file or file format has been modified "
+                    throw new DataTierException(string.Format("File parsing error. File - {3} Line - '{0}' Name - '{1}' Value - '{2}' ",
+                        mReader.LineNumber, mReader.Name, mReader.Value, Connection), "Possible Cause: Attempt to parse incorrect file or file format has been modified "
                         , x);
             }
             catch (Exception x)
             {
                 if (mReader == null)
-                    throw new DataTierException("File parsing error", "Possible Cause: Attempt to parse incorrect file or file format has been modified ", x);
+                    throw new DataTierException("File parsing error. File - " + Connection, "Possible Cause: Attempt to parse incorrect file or file format has been modified ", x);
                 else
-                    throw new DataTierException(string.Format("File parsing error. Line - '{0}' Name - '{1}' Value - '{2}' ", mReader.LineNumber, mReader.Name,
-                        mReader.Value), "Possible Cause: Attempt to parse incorrect file or file format has been modified ", x);
+                    throw new DataTierException(string.Format("File parsing error. File - {3} Line - '{0}' Name - '{1}' Value - '{2}' ", mReader.LineNumber, mReader.Name,
+                        mReader.Value, Connection), "Possible Cause: Attempt to parse incorrect file or file format has been modified ", x);
             }
             finally 
             {
@@ -975,6 +976,7 @@ namespace PeldaRel.Data
                         break;
                 }
             }// for all the include order elems order the rows based on inclded elements and specified order
+            dataRowsHash.Clear(); // held rows are placed once; the next measurement holds its own
         }
         #endregion public methods
     }// public - SampleXMLFile
