@@ -12,7 +12,7 @@ namespace MelvoTor.Tests
     /// <summary>The add-in's sample and monitor browsers, shown under Xvfb.</summary>
     public class BrowserDialogTests
     {
-        private static T Field<T>(object owner, string name)
+        internal static T Field<T>(object owner, string name)
         {
             for (System.Type type = owner.GetType(); type != null; type = type.BaseType)
             {
