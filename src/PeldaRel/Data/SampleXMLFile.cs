@@ -858,8 +858,8 @@ namespace PeldaRel.Data
 
         /// <summary>
         /// Adds all samples in the file named by Connection to dataSet, building the tables when
-        /// they are missing. Any error is rethrown as a DataTierException with the reader's line,
-        /// name and value.
+        /// they are missing. Any error is rethrown as a DataTierException with the file and the
+        /// reader's line, name and value.
         /// </summary>
         public void GetData(DataSet dataSet)
         {
