@@ -10,18 +10,17 @@ namespace MelvoTor.Tests
     /// <summary>FileArchive's rules: when a file is appended to the last archive and when a new one starts.</summary>
     public class ArchiveTests
     {
-        private static MonitorFileParams Settings(string archivePath, MonitorFileParams.NewArchFilenameRate rate, string dateFormat,
-            MonitorFileParams.ArchDateLoc dateLoc)
+        /// <summary>Adds archiving to the settings: to the folder, at the rate, with the date at its place.</summary>
+        internal static MonitorFileParams Settings(MonitorFileParams settings, string archivePath, MonitorFileParams.NewArchFilenameRate rate,
+            string dateFormat, MonitorFileParams.ArchDateLoc dateLoc)
         {
-            return new MonitorFileParams
-            {
-                IsArchive = true,
-                ArchivePath = archivePath,
-                NewArchFilename_Rate = rate,
-                IsApplyDate = dateFormat != null,
-                ArchiveDateFormat = dateFormat,
-                ArchDateAppendLoc = dateLoc
-            };
+            settings.IsArchive = true;
+            settings.ArchivePath = archivePath;
+            settings.NewArchFilename_Rate = rate;
+            settings.IsApplyDate = dateFormat != null;
+            settings.ArchiveDateFormat = dateFormat;
+            settings.ArchDateAppendLoc = dateLoc;
+            return settings;
         }
 
         /// <summary>Makes the last archive look as old as the given age, as if that time had passed.</summary>
@@ -50,7 +49,7 @@ namespace MelvoTor.Tests
                     string file = dir.File("r.txt");
                     File.WriteAllText(file, "x");
                     FileArchive archive = new FileArchive();
-                    archive.UpdateMonitorFileParams(Settings(archives.Path, rate.Item1, "_yyyyMMddHHmmssfffffff", MonitorFileParams.ArchDateLoc.Append));
+                    archive.UpdateMonitorFileParams(Settings(new MonitorFileParams(), archives.Path, rate.Item1, "_yyyyMMddHHmmssfffffff", MonitorFileParams.ArchDateLoc.Append));
                     archive.ArchiveFile(file);
                     Age(archive, rate.Item2 - minute);
                     archive.ArchiveFile(file);
@@ -76,7 +75,7 @@ namespace MelvoTor.Tests
                 File.WriteAllText(file, "x");
                 FileArchive archive = new FileArchive();
                 archive.DeleteFile(file);
-                MonitorFileParams settings = Settings(archives.Path, MonitorFileParams.NewArchFilenameRate.PerDay, "yyyyMMdd_", MonitorFileParams.ArchDateLoc.Prepend);
+                MonitorFileParams settings = Settings(new MonitorFileParams(), archives.Path, MonitorFileParams.NewArchFilenameRate.PerDay, "yyyyMMdd_", MonitorFileParams.ArchDateLoc.Prepend);
                 settings.IsArchive = false;
                 archive.UpdateMonitorFileParams(settings);
                 archive.ArchiveFile(file);
@@ -104,14 +103,8 @@ namespace MelvoTor.Tests
                 string left = archives.File("a" + DateTime.Now.ToString("_yyyyMMdd") + ".xml");
                 File.WriteAllText(left, "old");
                 File.SetLastWriteTime(left, DateTime.Now.AddHours(-2));
-                MonitorFileParams settings = MonitorTests.Watch(dir.Path, "*.xml");
-                settings.IsArchive = true;
-                settings.ArchivePath = archives.Path;
-                settings.NewArchFilename_Rate = MonitorFileParams.NewArchFilenameRate.PerHour;
-                settings.IsApplyDate = true;
-                settings.ArchiveDateFormat = "_yyyyMMdd";
-                settings.ArchDateAppendLoc = MonitorFileParams.ArchDateLoc.Append;
-                host.Start(settings, 1);
+                host.Start(Settings(MonitorTests.Watch(dir.Path, "*.xml"), archives.Path, MonitorFileParams.NewArchFilenameRate.PerHour,
+                    "_yyyyMMdd", MonitorFileParams.ArchDateLoc.Append), 1);
                 XmlResultFiles.WriteV3(dir.File("a.xml"), "A", 2);
                 MonitorTests.WaitFor(() => host.Messages.Count > 0);
                 Assert.Contains("Archive File already exist", host.Messages[0]);

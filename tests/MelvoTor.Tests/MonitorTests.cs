@@ -152,13 +152,8 @@ namespace MelvoTor.Tests
             using (TempDir archive = new TempDir())
             using (Host host = new Host(dir.Path, "xml"))
             {
-                MonitorFileParams settings = Watch(dir.Path, "*.xml");
-                settings.IsArchive = true;
-                settings.ArchivePath = archive.Path;
-                settings.NewArchFilename_Rate = MonitorFileParams.NewArchFilenameRate.PerDay;
-                settings.IsApplyDate = true;
-                settings.ArchiveDateFormat = "_yyyyMMdd";
-                settings.ArchDateAppendLoc = MonitorFileParams.ArchDateLoc.Append;
+                MonitorFileParams settings = ArchiveTests.Settings(Watch(dir.Path, "*.xml"), archive.Path,
+                    MonitorFileParams.NewArchFilenameRate.PerDay, "_yyyyMMdd", MonitorFileParams.ArchDateLoc.Append);
                 settings.IsDeleteFile = true;
                 host.Start(settings, 1);
                 XmlResultFiles.WriteV3(dir.File("a.xml"), "A", 2);
