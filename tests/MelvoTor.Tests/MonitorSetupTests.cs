@@ -34,6 +34,7 @@ namespace MelvoTor.Tests
                 monitor.Connect(new DBConFile { Path = dir.Path, FileExtension = "txt" });
                 MonitorBrowserParam before = (MonitorBrowserParam)monitor.SetupParams;
                 bool? picturesShown = null;
+                string labels = null;
                 Timer user = new Timer { Interval = 300 };
                 user.Tick += delegate
                 {
@@ -45,6 +46,8 @@ namespace MelvoTor.Tests
                     {
                         user.Stop();
                         picturesShown = BrowserDialogTests.Field<CheckBox>(browser, "cbxIncludePictures").Visible;
+                        labels = BrowserDialogTests.Field<RadioButton>(browser, "rdbSingleAsSample").Text + ", "
+                            + BrowserDialogTests.Field<RadioButton>(browser, "rdbSingleAsReps").Text;
                         BrowserDialogTests.Field<RadioButton>(browser, "rdbSingleAsReps").Checked = true;
                         BrowserDialogTests.Field<Button>(browser, "btnCancel").PerformClick();
                     }
@@ -55,6 +58,7 @@ namespace MelvoTor.Tests
 
                 Assert.False(confirmed);
                 Assert.False(picturesShown);
+                Assert.Equal("Singles as Samples, Singles as Repeats", labels);
                 Assert.Equal("Type = 'Ave'", before.FilterList.BuildDataViewFilters());
                 MonitorBrowserParam after = (MonitorBrowserParam)monitor.SetupParams;
                 Assert.NotSame(before, after);

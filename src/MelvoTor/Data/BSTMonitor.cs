@@ -906,6 +906,9 @@ namespace MelvoTor.Data
         {
             bool rt = false;
             BrowserSelectionDlg dlgSBD = null;
+            SelectFiles selFile = new SelectFiles();
+            // The file chooser sets IsXML, which the browser's constructor reads, so it comes first
+            bool filesChosen = mProviderFile != (ProviderFile)null && selFile.GetFiles(mFileParams, mFilePath, mFileExt);
             dlgSBD = GetBrowserDlg();
 
             if (dlgSBD != null)
@@ -918,13 +921,10 @@ namespace MelvoTor.Data
 
                 if (mProviderFile != (ProviderFile)null)
                 {
-                    SelectFiles selFile = new SelectFiles();
-                    if (selFile.GetFiles(mFileParams, mFilePath, mFileExt))
+                    if (filesChosen)
                     {
                         if(mFileParams.IsXML)
                             dlgSBD.ManualSelectKey = "SamplesID";
-                        else
-                            dlgSBD.ShowIncludePictures(false);   // the dialog was made before IsXML was known
 
                         Application.DoEvents();
                         dlgSBD.ShowDialog();
