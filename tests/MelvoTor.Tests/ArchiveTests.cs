@@ -103,12 +103,16 @@ namespace MelvoTor.Tests
                 string left = archives.File("a" + DateTime.Now.ToString("_yyyyMMdd") + ".xml");
                 File.WriteAllText(left, "old");
                 File.SetLastWriteTime(left, DateTime.Now.AddHours(-2));
-                host.Start(Settings(MonitorTests.Watch(dir.Path, "*.xml"), archives.Path, MonitorFileParams.NewArchFilenameRate.PerHour,
-                    "_yyyyMMdd", MonitorFileParams.ArchDateLoc.Append), 1);
+                MonitorFileParams settings = Settings(MonitorTests.Watch(dir.Path, "*.xml"), archives.Path, MonitorFileParams.NewArchFilenameRate.PerHour,
+                    "_yyyyMMdd", MonitorFileParams.ArchDateLoc.Append);
+                settings.IsDeleteFile = true;
+                host.Start(settings, 1);
                 XmlResultFiles.WriteV3(dir.File("a.xml"), "A", 2);
-                MonitorTests.WaitFor(() => host.Messages.Count > 0);
+                MonitorTests.WaitFor(() => host.Data.Count > 0);
                 Assert.Contains("Archive File already exist", host.Messages[0]);
                 Assert.Equal("old", File.ReadAllText(left));
+                // The data reached the host, but a file that was not archived is not deleted.
+                Assert.True(File.Exists(dir.File("a.xml")));
             }
         }
     }

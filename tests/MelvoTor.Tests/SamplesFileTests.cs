@@ -1,6 +1,9 @@
+using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using MelvoTor.Data;
 using Sherpa.SherpaBSTier;
 using Topos.ToposExceptions;
@@ -99,6 +102,16 @@ namespace MelvoTor.Tests
             }
         }
 
+        /// <summary>A serializable type that no query is saved with; it counts the times it is built.</summary>
+        [Serializable]
+        class NotAQuery : ISerializable
+        {
+            public static int Built;
+            public NotAQuery() { }
+            protected NotAQuery(SerializationInfo info, StreamingContext context) { Built++; }
+            public void GetObjectData(SerializationInfo info, StreamingContext context) { }
+        }
+
         [Fact]
         public void ASavedQueryIsRestoredWithItsSettingsAndAnythingElseIsRefused()
         {
@@ -108,6 +121,11 @@ namespace MelvoTor.Tests
             query.SingleType = SampleBrowserParam.SingleTypeEnum.SingleAsRepeat;
             query.IncludePictures = true;
             query.GetElemSelect.SelectElements("Fe");
+            query.IsXML = false;
+            query.Filename = "a.txt";
+            query.RootPath = "results";
+            query.LineCnt = 7;
+            query.SampleIdx = 2;
             MemoryStream stream = new MemoryStream();
             query.Save(stream);
 
@@ -119,8 +137,18 @@ namespace MelvoTor.Tests
             Assert.Equal(SampleBrowserParam.SingleTypeEnum.SingleAsRepeat, back.SingleType);
             Assert.True(back.IncludePictures);
             Assert.Equal(new object[] { "Fe" }, back.GetElemSelect.GetSelectedElements().ToArray());
+            Assert.Equal("False a.txt results 7 2", back.IsXML + " " + back.Filename + " " + back.RootPath + " " + back.LineCnt + " " + back.SampleIdx);
 
             Assert.Throws<BSTierException>(() => restored.RestoreSetupParams(new MemoryStream(new byte[] { 1, 2, 3 })));
+            // A stream of another type is refused before that type is built, by both data types.
+            MemoryStream other = new MemoryStream();
+            new BinaryFormatter().Serialize(other, new NotAQuery());
+            foreach (BSTier tier in new BSTier[] { restored, new BSTMonitor() })
+            {
+                other.Position = 0;
+                Assert.Throws<BSTierException>(() => tier.RestoreSetupParams(other));
+            }
+            Assert.Equal(0, NotAQuery.Built);
         }
     }
 }

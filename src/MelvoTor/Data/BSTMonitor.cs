@@ -217,6 +217,7 @@ namespace MelvoTor.Data
             {
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter =
                     new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                formatter.Binder = new QueryParamsBinder();
 
                 mMonBrParam = (MonitorBrowserParam)formatter.Deserialize(stream);
 
@@ -549,6 +550,7 @@ namespace MelvoTor.Data
                         {
                             mIsFileArchived = true;
                             mFileArch.ArchiveFile(fullPath);
+                            mFileArch.DeleteFile(fullPath);   // a file that failed to archive is kept
                         }
                         catch (BSTierException bste)
                         {
@@ -557,8 +559,6 @@ namespace MelvoTor.Data
                             if (mErrorOverrunCnt < mErrorOverrunMax)
                                 SendMonitorMessage(new MonitorMsgEventArg(bste));
                         }
-
-                        mFileArch.DeleteFile(fullPath);
 
                         mSmplTbl = mMonDS.Tables[mSmplTblName];
                         if (mSmplTbl != null)
@@ -971,6 +971,7 @@ namespace MelvoTor.Data
                     mSaveBrwParams.Close();
                     mSaveBrwParams = null;
                 }
+                dlgSBD.Dispose();
             }
 
             return rt;
@@ -1017,6 +1018,7 @@ namespace MelvoTor.Data
         public void MonitorDispose()
         {
             mFileWatcher.EnableRaisingEvents = false;
+            mFileWatcher.Dispose();
             mFileWatcher = null;
             Dispose(true);
         }
@@ -1087,6 +1089,7 @@ namespace MelvoTor.Data
             else
                 rt = false;
 
+            openFD.Dispose();
             mStatus = rt;
             return rt;
         }

@@ -84,6 +84,7 @@ namespace MelvoTor.Data
         {
             try {
                 BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new QueryParamsBinder();
                 mFileParams = (FileParams)bf.Deserialize(stream);
                 mISetupParams = mFileParams;
                 if (mFileParams == null) throw new BSTierException("Failed reading Query Parameters");

@@ -46,18 +46,33 @@ namespace MelvoTor.Data
 		protected FileParams(SerializationInfo info, StreamingContext ctxt)
 			: base(info, ctxt)
 		{
-			// The file list, type list and line counts are not read from the stream, so a restored
-			// object always starts with them empty.
+			// The file list, type list and end-of-file line counts are not read from the stream, so a
+			// restored object always starts with them empty.
 			mFileList = new ArrayList();
 			mTypeList = new ArrayList();
 			mEOFLineCnt = new Hashtable();
+
+			// Saves made before FileParamsVersion hold none of the values below; they keep their defaults.
+			foreach (SerializationEntry entry in info)
+				if (entry.Name == "FileParamsVersion")
+				{
+					mFilename = info.GetString("Filename");
+					mRootPath = info.GetString("RootPath");
+					mLineCnt = info.GetInt32("LineCnt");
+					mSampleIdx = info.GetInt32("SampleIdx");
+					mIsXML = info.GetBoolean("IsXML");
+				}
 		}
 
 		public override void GetObjectData(SerializationInfo info, StreamingContext ctxt) 
 		{
-			// Only the base class state is written; this class adds no serialized values of its
-			// own.
 			base.GetObjectData(info, ctxt);
+			info.AddValue("FileParamsVersion", 1);
+			info.AddValue("Filename", mFilename);
+			info.AddValue("RootPath", mRootPath);
+			info.AddValue("LineCnt", mLineCnt);
+			info.AddValue("SampleIdx", mSampleIdx);
+			info.AddValue("IsXML", mIsXML);
 		}
 
 
@@ -304,4 +319,24 @@ namespace MelvoTor.Data
 			}
 		}
 }
+
+	/// <summary>
+	/// Lets a saved query stream build only the types that the query parameters are saved with: those
+	/// of this add-in and of the host's parameter classes, and the ArrayList of chosen sample IDs.
+	/// </summary>
+	internal sealed class QueryParamsBinder : SerializationBinder
+	{
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			if (typeName == typeof(ArrayList).FullName)
+				return typeof(ArrayList);
+			string name = new System.Reflection.AssemblyName(assemblyName).Name;
+			foreach (System.Reflection.Assembly assembly in new System.Reflection.Assembly[] { typeof(FileParams).Assembly, typeof(BrowserSelectBaseParam).Assembly })
+			{
+				if (assembly.GetName().Name == name && assembly.GetType(typeName) != null)
+					return assembly.GetType(typeName);
+			}
+			throw new SerializationException("Query parameters hold a type they are not saved with - " + typeName);
+		}
+	}
 }

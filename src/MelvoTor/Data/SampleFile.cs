@@ -1136,7 +1136,7 @@ namespace MelvoTor.Data
 						{
 							throw new DataTierException(string.Format(
 							"File parsing error: File - '{0}' \n The header could not be found " +
-							"for sample at line - '{1}'",Connection,mStartingLineCnt - nextSmplID));
+							"for sample at line - '{1}'",Connection,nextSmplID - mStartingLineCnt));
 						}
 
 						// The header is parsed again only when the next sample falls under a
