@@ -1,7 +1,9 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MelvoTor.Data;
 using PeldaRel.Data;
 using Topos.TPDataTier;
@@ -158,6 +160,35 @@ namespace MelvoTor.Tests
                     Assert.True((bool)spl["HasPicture"]);
                     Assert.True(!ds.Tables["Samples"].Columns.Contains("Picture") || spl.IsNull("Picture"));
                 }
+                // A reader that browsed first still loads the pictures asked for in the session.
+                SampleXMLFileSess reader = new SampleXMLFileSess(dir.Path);
+                reader.SetFilename = path;
+                reader.GetBrowserData(new DataSet(), with);
+                DataSet session = new DataSet();
+                reader.GetSessionData(session, with);
+                Assert.Equal(jpg, (byte[])Rows(session, "Samples").Single()["Picture"]);
+            }
+        }
+
+        [Fact]
+        public void ResultsAreReadAlikeUnderACultureWithADecimalComma_BothFormats()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (TempDir dir = new TempDir())
+                {
+                    string v3 = dir.File("v3.xml"), v1 = dir.File("v1.xml");
+                    XmlResultFiles.WriteV3(v3, "S1", 2);
+                    XmlResultFiles.WriteV1(v1, "S1", 2, "Fe", "Cu");
+                    foreach (string path in new[] { v3, v1 })
+                        Assert.Equal(XmlResultFiles.MeanFe(2), (double)Rows(Session(new FileParams(), path), "Elements").First(r => (string)r["Element"] == "Fe")["Result"]);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

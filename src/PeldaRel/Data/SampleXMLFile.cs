@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
+using System.Globalization;
 
 using Topos.TPDataTier;
 using Sherpa.SherpaBSTier;
@@ -759,8 +760,8 @@ namespace PeldaRel.Data
                 {
                     double dVal;
                     // Text that does not parse as a double is dropped, and the column keeps any
-                    // earlier value. Parsing uses the current culture.
-                    if (Double.TryParse(mReader.Value, out dVal))
+                    // earlier value. Files write a decimal point whatever the culture.
+                    if (Double.TryParse(mReader.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dVal))
                     {
                         // With no Type attribute valFind is empty, and the number goes to a column
                         // found or added by an empty name.

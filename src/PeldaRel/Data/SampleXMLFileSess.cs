@@ -32,6 +32,8 @@ namespace PeldaRel.Data
 			mFileParams = setupParam as FileParams;
 			if (!mFileParams.IncludePictures)
 			{ mIncludePic = false; }
+			else
+			{ mIncludePic = true; }
 			mIsBrowser = false;
 			mElemSelect = mFileParams.GetElemSelect;
 			mElemOrder = mFileParams.GetElemOrder;

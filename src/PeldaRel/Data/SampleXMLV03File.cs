@@ -3,6 +3,7 @@ using System.Data;
 using System.Collections;
 using System.IO;
 using System.Xml;
+using System.Globalization;
 
 
 namespace PeldaRel.Data
@@ -35,9 +36,9 @@ namespace PeldaRel.Data
 			while (mReader.MoveToNextAttribute() && (retVal) && (!isDone))
 			{
 				double xmlVersion;
-				// "NaN" is skipped so the version keeps its earlier value; parsing uses the
-				// current culture.
-				if (mReader.Name == "XMLVersion" && mReader.Value != "NaN" && double.TryParse(mReader.Value, out xmlVersion))
+				// "NaN" is skipped so the version keeps its earlier value; files write a decimal
+				// point whatever the culture.
+				if (mReader.Name == "XMLVersion" && mReader.Value != "NaN" && double.TryParse(mReader.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out xmlVersion))
 				{
 					mXMLVersion = xmlVersion;
 					break;
@@ -853,7 +854,7 @@ namespace PeldaRel.Data
 							if(mReader.NodeType == XmlNodeType.Text && mReader.HasValue)
 							{
 								double subTypeValue;
-								if (mReader.Value != "NaN" && double.TryParse(mReader.Value, out subTypeValue))
+								if (mReader.Value != "NaN" && double.TryParse(mReader.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out subTypeValue))
 								{									
 									mDBField = makeDataTbl.FindAddCol(subType, "System.Double", true);
 									makeDataTbl.AddData(mDBField, subTypeValue);
@@ -875,7 +876,7 @@ namespace PeldaRel.Data
 				{
 					if(mReader.NodeType == XmlNodeType.Text && mReader.HasValue)
 					{
-						if (mReader.Value != "NaN" && double.TryParse(mReader.Value, out result))
+						if (mReader.Value != "NaN" && double.TryParse(mReader.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
 						{									
 							mDBField = makeDataTbl.FindAddCol(type, "System.Double", true);
 							// The value is rounded to 5 decimals by formatting and parsing back,
@@ -946,7 +947,7 @@ namespace PeldaRel.Data
 				{
 					// Non-numeric and "NaN" limits are skipped, so that limit column stays empty
 					// for this row.
-					if (mReader.Value != "NaN" && double.TryParse(mReader.Value, out type))
+					if (mReader.Value != "NaN" && double.TryParse(mReader.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out type))
 					{									
 						// The column name comes from the Type attribute; with no Type attribute
 						// limType is null.
