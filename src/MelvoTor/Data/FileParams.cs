@@ -333,8 +333,9 @@ namespace MelvoTor.Data
 			string name = new System.Reflection.AssemblyName(assemblyName).Name;
 			foreach (System.Reflection.Assembly assembly in new System.Reflection.Assembly[] { typeof(FileParams).Assembly, typeof(BrowserSelectBaseParam).Assembly })
 			{
-				if (assembly.GetName().Name == name && assembly.GetType(typeName) != null)
-					return assembly.GetType(typeName);
+				Type type = assembly.GetName().Name == name ? assembly.GetType(typeName) : null;
+				if (type != null)
+					return type;
 			}
 			throw new SerializationException("Query parameters hold a type they are not saved with - " + typeName);
 		}
