@@ -176,7 +176,7 @@ namespace MelvoTor.Data
         {
             mProviderFile = ProviderRef as ProviderFile;
 
-            if(mProviderFile != (ProviderFile)null)
+            if(mProviderFile != null)
                 base.EstablishDataTiers();
 
         }
@@ -237,7 +237,7 @@ namespace MelvoTor.Data
                 throw new BSTierException("Failed reading Query Parameters", sysEx);
             }
 
-            if (mMonBrParam != (MonitorBrowserParam)null)
+            if (mMonBrParam != null)
             {
                 mSmplBrParam = mMonBrParam;
                 mISetupParams = mMonBrParam;
@@ -268,7 +268,7 @@ namespace MelvoTor.Data
             // Register reference so it can return its IDisposable interface.
             SetProviderRef = mProviderFile;
 
-            if (mProviderFile == (ProviderFile)null)
+            if (mProviderFile == null)
                 throw new BSTierException("Failed to get a valid database provider");
 
         }  // END EstablishProvider()
@@ -908,7 +908,7 @@ namespace MelvoTor.Data
             BrowserSelectionDlg dlgSBD = null;
             SelectFiles selFile = new SelectFiles();
             // The file chooser sets IsXML, which the browser's constructor reads, so it comes first
-            bool filesChosen = mProviderFile != (ProviderFile)null && selFile.GetFiles(mFileParams, mFilePath, mFileExt);
+            bool filesChosen = mProviderFile != null && selFile.GetFiles(mFileParams, mFilePath, mFileExt);
             dlgSBD = GetBrowserDlg();
 
             if (dlgSBD != null)
@@ -919,7 +919,7 @@ namespace MelvoTor.Data
                 IMonitorParam monParam = mSmplBrParam as IMonitorParam;
                 dlgSBD.FilterList = monParam.FilterList;
 
-                if (mProviderFile != (ProviderFile)null)
+                if (mProviderFile != null)
                 {
                     if (filesChosen)
                     {

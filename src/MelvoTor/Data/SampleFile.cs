@@ -500,7 +500,7 @@ namespace MelvoTor.Data
 						{
 							try
 							{
-								date = (string)cleanToken;
+								date = cleanToken;
 								// Parsing only checks the date, and the text is kept for the Time
 								// column. A date that does not match the current culture fails
 								// here and raises the region message.
@@ -518,7 +518,7 @@ namespace MelvoTor.Data
 						}
 						else
 						{
-							mSampleData.AddData((string)cleanToken);
+							mSampleData.AddData(cleanToken);
 						}
 					}
 				}
@@ -562,7 +562,7 @@ namespace MelvoTor.Data
 
 							//Process Q Column
 							if(cleanToken != null && cleanToken != "")
-								mElemData.AddData((string)cleanToken);
+								mElemData.AddData(cleanToken);
 							else
 								mElemData.SkipCol();
 							// rowCnt counts the tokens consumed for this element (Q, C, value and
@@ -638,7 +638,7 @@ namespace MelvoTor.Data
 
 							//Process Q Column
 							if(cleanToken != null)
-								mSingleData.AddData((string)cleanToken);
+								mSingleData.AddData(cleanToken);
 							else
 								mSingleData.SkipCol();
 							rowCnt++;
@@ -756,7 +756,7 @@ namespace MelvoTor.Data
 					{
 						try
 						{
-							date = (string)cleanToken;
+							date = cleanToken;
 							DateTime.Parse(cleanToken);
 						}
 						catch(SystemException error)
@@ -771,7 +771,7 @@ namespace MelvoTor.Data
 					}
 					else
 					{
-						mSampleData.AddData((string)cleanToken);
+						mSampleData.AddData(cleanToken);
 					}
 				}
 				
@@ -808,7 +808,7 @@ namespace MelvoTor.Data
 
 						//Process Q Column
 						if(cleanToken != null)
-							mElemData.AddData((string)cleanToken);
+							mElemData.AddData(cleanToken);
 						else
 							mElemData.SkipCol();
 						rowCnt++;
@@ -1102,12 +1102,12 @@ namespace MelvoTor.Data
 				int eOFLineCnt = mFileParams.GetEOFLineCnt(Connection);
 				_line = GetLine();
 
-				while(!this.IsEndOfFile && sampleIdx < ((BrowserParam)mFileParams).SampleIDs.Count)
+				while(!this.IsEndOfFile && sampleIdx < mFileParams.SampleIDs.Count)
 				{
 					if(_line != null && _line != "")
 					{
 						mFileParams.LineCnt += 1;
-						nextSmplID = (int)((BrowserParam)mFileParams).SampleIDs[sampleIdx];
+						nextSmplID = (int)mFileParams.SampleIDs[sampleIdx];
 
 						// -1 means no end-of-file count is known for this file. Otherwise a sample
 						// past the end belongs to a later file, so reading stops with LineCnt at
