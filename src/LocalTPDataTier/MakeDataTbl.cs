@@ -180,10 +180,7 @@ namespace LocalTPDataTier
             if (mRandomAccess && mRADbFields != null)
                 temp = mRADbFields[colName];
             if (temp != null) 
-            {
-                field = temp as DBField;
                 return;
-            }
 			
             // Columns must not be removed or reordered after this point, because DBField keeps
             // this ordinal and AddData writes by it.

@@ -279,9 +279,7 @@ namespace MelvoTor.Data
         /// <returns></returns>
         protected override DataSet GetData()
         {
-            DataSet NewDS = new DataSet();
-
-            return NewDS;
+            return new DataSet();
 
         }  // END GetData()
 
@@ -361,9 +359,7 @@ namespace MelvoTor.Data
         /// <returns></returns>
         protected virtual BrowserSelectionDlg GetBrowserDlg()
         {
-            MonitorBrowserDlg dlgSBD = new MonitorBrowserDlg(this, mISetupParams, this);
-
-            return dlgSBD;
+            return new MonitorBrowserDlg(this, mISetupParams, this);
         }
         #endregion Protected Methods
 

@@ -10,8 +10,6 @@ namespace MelvoTor.Data
 		private string mLastCreatedFileName;
 		private DateTime mLastCreatedDataTime;
 
-		private string mFileToArchive;
-
 		private MonitorFileParams mMonitorFileParams;
 
 		public FileArchive ()
@@ -147,8 +145,7 @@ namespace MelvoTor.Data
 			// Archiving is a no-op until parameters are set and archiving is enabled.
 			if (mMonitorFileParams != null  &&  mMonitorFileParams.IsArchive)
 			{ 
-				mFileToArchive = fileToArchive;
-				Archive(mFileToArchive);
+				Archive(fileToArchive);
 			}
 		}
 

@@ -286,7 +286,7 @@ namespace MelvoTor.Data
 				while(startID >=0 )
 				{
 					if (mTypeList[startID].ToString() != single)
-						return startID = startID + 1;
+						return startID + 1;
 					else
 						startID--;
 				}

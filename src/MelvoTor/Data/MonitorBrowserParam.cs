@@ -40,7 +40,7 @@ namespace MelvoTor.Data
 			: base(info, ctxt) 
 		{
 			//Internal Version Control
-			int retVal = info.GetInt32("MonitorBrowserVersion");
+			info.GetInt32("MonitorBrowserVersion");
 
 			// The base constructor has already run, so the file and type lists here are empty.
 			// This stored value may be null, because an empty filter list is saved as null.

@@ -291,7 +291,6 @@ namespace PeldaRel.Data
                 {
                     object tobj;
                     ICollection coll;
-                    string str;
                     switch (mReader.Name)
                     {
                         case "Sample":
@@ -315,8 +314,7 @@ namespace PeldaRel.Data
 
                                 foreach (string elemName in coll) // iterate thru the element names in the repeats - these do not have a Measurement node in the .raw
                                 {
-                                    str = elemName;
-                                    tobj = mElemNameHash[str];
+                                    tobj = mElemNameHash[elemName];
                                     if (tobj != null)
                                     {
                                         mSingleRows = tobj as ArrayList;
@@ -410,7 +408,7 @@ namespace PeldaRel.Data
         private bool ProcessMeasurements(int smplID, bool isBrowser)
         {
             int cnt = 0;
-            bool success = true; ;
+            bool success = true;
 
             if (mReader.HasAttributes)
             {
@@ -527,7 +525,7 @@ namespace PeldaRel.Data
                         case "Grade":
                             mDBField = mSampleData.FindAddCol("GradeID", "System.String", true);
                             mSampleData.AddData(mDBField, mReader.Value);
-                            break; ;
+                            break;
                         case "Type":
                             mDBField = mSampleData.FindAddCol("Type", "System.String", true);
                             mSampleData.AddData(mDBField, mReader.Value);
@@ -884,7 +882,7 @@ namespace PeldaRel.Data
                 bool readFile = true;
 
                 // skip over the prologue and get to the result section
-                while (mReader.Read() && readFile != false)
+                while (mReader.Read() && readFile)
                 {
                     if (mReader.IsStartElement() && !mReader.IsEmptyElement)
                     {

@@ -30,10 +30,7 @@ namespace PeldaRel.Data
 		public void GetSessionData(DataSet dataSet, ISetupParams setupParam)
 		{							
 			mFileParams = setupParam as FileParams;
-			if (!mFileParams.IncludePictures)
-			{ mIncludePic = false; }
-			else
-			{ mIncludePic = true; }
+			mIncludePic = mFileParams.IncludePictures;
 			mIsBrowser = false;
 			mElemSelect = mFileParams.GetElemSelect;
 			mElemOrder = mFileParams.GetElemOrder;

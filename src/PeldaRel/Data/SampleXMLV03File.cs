@@ -1116,7 +1116,7 @@ namespace PeldaRel.Data
 							if(mReader.NodeType == XmlNodeType.Text && mReader.HasValue)
 							{
 								// Only the ID name is trimmed; the value is kept as written.
-								idName = mReader.Value.Trim();;
+								idName = mReader.Value.Trim();
 							}
 							break;
 						case "IDValue":
@@ -1127,8 +1127,7 @@ namespace PeldaRel.Data
 							}
 							break;
 						case "Format":
-							bool isEnabled = false;
-							isEnabled = ProcessV03Format();
+							bool isEnabled = ProcessV03Format();
 							// The ID is stored only when Format comes after IDName and IDValue and
 							// is enabled; storing ends the scan early, so the rest of this
 							// SampleID is left for the caller's loop.
