@@ -26,7 +26,7 @@ namespace MelvoTor.Tests
         /// <summary>Makes the last archive look as old as the given age, as if that time had passed.</summary>
         private static void Age(FileArchive archive, TimeSpan age)
         {
-            typeof(FileArchive).GetField("mLastCreatedDataTime", BindingFlags.Instance | BindingFlags.NonPublic)
+            typeof(FileArchive).GetField("mLastCreatedDateTime", BindingFlags.Instance | BindingFlags.NonPublic)
                 .SetValue(archive, DateTime.Now - age);
         }
 

@@ -8,7 +8,7 @@ namespace MelvoTor.Data
 	public class FileArchive
 	{
 		private string mLastCreatedFileName;
-		private DateTime mLastCreatedDataTime;
+		private DateTime mLastCreatedDateTime;
 
 		private MonitorFileParams mMonitorFileParams;
 
@@ -16,12 +16,12 @@ namespace MelvoTor.Data
 		{
 			mLastCreatedFileName = null;
 			// Any old date makes the first rotation check immediately due.
-			mLastCreatedDataTime = new DateTime(2010, 1, 1);
+			mLastCreatedDateTime = new DateTime(2010, 1, 1);
 		}
 
 		private void Archive(string fileToArchive)
 		{
-			DateTime datum = DateTime.Now;
+			DateTime newFileDue = DateTime.Now;
 			if (mLastCreatedFileName == null)
 			{
 				SaveNewFile(fileToArchive);
@@ -32,17 +32,17 @@ namespace MelvoTor.Data
 				if (mMonitorFileParams.NewArchFilename_Rate == MonitorFileParams.NewArchFilenameRate.Append)
 				{ AppendFile(fileToArchive); return; }				
 				else if (mMonitorFileParams.NewArchFilename_Rate == MonitorFileParams.NewArchFilenameRate.PerHour)
-				{ datum = mLastCreatedDataTime.AddHours(1); }
+				{ newFileDue = mLastCreatedDateTime.AddHours(1); }
 				else if (mMonitorFileParams.NewArchFilename_Rate == MonitorFileParams.NewArchFilenameRate.PerDay)
-				{ datum = mLastCreatedDataTime.AddDays(1); }
+				{ newFileDue = mLastCreatedDateTime.AddDays(1); }
 				else if (mMonitorFileParams.NewArchFilename_Rate == MonitorFileParams.NewArchFilenameRate.PerWeek)
-				{ datum = mLastCreatedDataTime.AddDays(7); }
+				{ newFileDue = mLastCreatedDateTime.AddDays(7); }
 				else if (mMonitorFileParams.NewArchFilename_Rate == MonitorFileParams.NewArchFilenameRate.PerMonth)
-				{ datum = mLastCreatedDataTime.AddMonths(1); }
+				{ newFileDue = mLastCreatedDateTime.AddMonths(1); }
 					
 				// Rotation is relative to the last created archive file, so with PerDay a file
 				// created at 09:00 is appended to until 09:00 the next day.
-				if (DateTime.Now.CompareTo(datum) > 0)
+				if (DateTime.Now.CompareTo(newFileDue) > 0)
 				{ SaveNewFile(fileToArchive); return; }
 
 				else 
@@ -63,12 +63,12 @@ namespace MelvoTor.Data
 				{
 					File.Copy(fileToArchive, destFile);
 					mLastCreatedFileName = destFile;
-					mLastCreatedDataTime = DateTime.Now;
+					mLastCreatedDateTime = DateTime.Now;
 				}
 				else if (mLastCreatedFileName == null)
 				{
 					mLastCreatedFileName = destFile;
-					mLastCreatedDataTime = File.GetCreationTime(destFile);
+					mLastCreatedDateTime = File.GetCreationTime(destFile);
 					Archive(fileToArchive);
 				}
 				else
@@ -137,7 +137,7 @@ namespace MelvoTor.Data
 			// Forgetting the last archive file makes the next archive start a new file under the
 			// new settings.
 			mLastCreatedFileName = null;
-			mLastCreatedDataTime = new DateTime(2010, 1, 1);
+			mLastCreatedDateTime = new DateTime(2010, 1, 1);
 		}
 
 		public void ArchiveFile(string fileToArchive)
