@@ -93,8 +93,8 @@ namespace MelvoTor.Data
         {
             try
             {
-                BinaryFormatter bTrans = new BinaryFormatter();
-                bTrans.Serialize(stream, this);
+                BinaryFormatter bFormatter = new BinaryFormatter();
+                bFormatter.Serialize(stream, this);
             }
             catch (SerializationException se)
             {

@@ -8,7 +8,6 @@ using Sherpa.DataTierInterface;
 using Sherpa.SherpaBSTier;
 using Topos.TPDataTier;
 using Topos.Utility;
-using MakeDataTable = LocalTPDataTier.MakeDataTbl;
 
 namespace MelvoTor.Data
 {
@@ -21,7 +20,7 @@ namespace MelvoTor.Data
 		private DataTable mSplTbl;
 		private DataTable mElemTbl;
 		private DataTable mSingleTbl;
-		private MakeDataTable mSampleData;
+		private LocalTPDataTier.MakeDataTbl mSampleData;
 		private LocalTPDataTier.MakeDataTbl mElemData;
 		private LocalTPDataTier.MakeDataTbl mSingleData;
 		private Hashtable mSampleNames;
@@ -123,7 +122,7 @@ namespace MelvoTor.Data
 				// so rows must be added one at a time.
 				mSplIDOrd = mSplTbl.Columns["SplID"].Ordinal;
 			}
-			mSampleData = new MakeDataTable(mSplTbl);
+			mSampleData = new LocalTPDataTier.MakeDataTbl(mSplTbl);
 		}
 
 		/// <summary>
@@ -388,7 +387,7 @@ namespace MelvoTor.Data
 			bool firstLine = true;
 			mSmplTokenCnt = 0;
 
-			mSampleData = new MakeDataTable(mSplTbl);
+			mSampleData = new LocalTPDataTier.MakeDataTbl(mSplTbl);
 			// Element names belong to the current header only. Clearing them makes HeaderElements
 			// treat the next group as the first one.
 			mElemName.Clear();
@@ -1322,8 +1321,8 @@ namespace MelvoTor.Data
 		/// <summary>
 		/// Given the next sample position, function reads the sample data line.
 		/// </summary>
-		/// <param name="nextsSmplID">Next sample line number</param>
-		public void FindSingleAsSampleLine(int nextsSmplID)
+		/// <param name="nextSmplID">Next sample line number</param>
+		public void FindSingleAsSampleLine(int nextSmplID)
 		{
 			bool isBrowser = false;
 			string _line;
@@ -1333,7 +1332,7 @@ namespace MelvoTor.Data
 			// line is parsed.
 			while(!IsEndOfFile)
 			{
-				if(mFileParams.LineCnt == nextsSmplID)
+				if(mFileParams.LineCnt == nextSmplID)
 				{
 					Tokenize("[\t]");
 
@@ -1371,9 +1370,9 @@ namespace MelvoTor.Data
 		/// <summary>
 		/// Given the next sample position, function reads the single data lines.
 		/// </summary>
-		/// <param name="nextsSmplID">Next sample line number</param>
+		/// <param name="nextSmplID">Next sample line number</param>
 		/// <param name="firstSingleID">First single line number</param>
-		public void FindSingleAsRepeatLines(int nextsSmplID, int firstSingleID)
+		public void FindSingleAsRepeatLines(int nextSmplID, int firstSingleID)
 		{
 			string _line;
 			string val;
@@ -1382,7 +1381,7 @@ namespace MelvoTor.Data
 			{
 				// Every line from the first single to the sample line is parsed in turn, so the
 				// singles are numbered before their sample row.
-				if(mFileParams.LineCnt >= firstSingleID && mFileParams.LineCnt <= nextsSmplID)
+				if(mFileParams.LineCnt >= firstSingleID && mFileParams.LineCnt <= nextSmplID)
 				{
 					Tokenize("[\t]");
 
@@ -1403,7 +1402,7 @@ namespace MelvoTor.Data
 									" sample type was expected",
 									Connection,LineNum));
 							}
-							if(mFileParams.LineCnt == nextsSmplID)
+							if(mFileParams.LineCnt == nextSmplID)
 							{
 								break;
 							}

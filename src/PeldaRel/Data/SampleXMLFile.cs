@@ -381,16 +381,16 @@ namespace PeldaRel.Data
                     case "User":
                         // User is read as "name|level". With no '|' only UserName is set; text
                         // after a second '|' is dropped.
-                        string[] valX = mReader.Value.Split('|');
-                        if (valX.Length >= 1)
+                        string[] userInfo = mReader.Value.Split('|');
+                        if (userInfo.Length >= 1)
                         {
                             mDBField = mSampleData.FindAddCol("UserName", "System.String", true);
-                            mSampleData.AddData(mDBField, valX[0]);
+                            mSampleData.AddData(mDBField, userInfo[0]);
                         }
-                        if (valX.Length >= 2)
+                        if (userInfo.Length >= 2)
                         {
                             mDBField = mSampleData.FindAddCol("UserLevel", "System.String", true);
-                            mSampleData.AddData(mDBField, valX[1]);
+                            mSampleData.AddData(mDBField, userInfo[1]);
                         }
                         break;
                     default:

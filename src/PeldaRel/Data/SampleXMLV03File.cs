@@ -928,7 +928,7 @@ namespace PeldaRel.Data
 		{
 			bool retVal = true;
 			bool isDone = false;
-			double type = 0.0;
+			double limValue = 0.0;
 
 			string limType = null;
 
@@ -947,12 +947,12 @@ namespace PeldaRel.Data
 				{
 					// Non-numeric and "NaN" limits are skipped, so that limit column stays empty
 					// for this row.
-					if (mReader.Value != "NaN" && double.TryParse(mReader.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out type))
+					if (mReader.Value != "NaN" && double.TryParse(mReader.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out limValue))
 					{									
 						// The column name comes from the Type attribute; with no Type attribute
 						// limType is null.
 						mDBField = makeDataTbl.FindAddCol(limType, "System.Double", true);
-						makeDataTbl.AddData(mDBField, type);
+						makeDataTbl.AddData(mDBField, limValue);
 					}
 				}
 				else if(mReader.NodeType == XmlNodeType.EndElement && mReader.Name == "ResultValueLimit")
