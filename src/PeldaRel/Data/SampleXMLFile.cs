@@ -436,7 +436,6 @@ namespace PeldaRel.Data
                                 if (!mIsBrowser && mElemOrder.IsApplyElemOrder)
                                 {
                                     AddDisplayElementRows(mSingleDataRows, mSingleTbl);
-                                    mSingleDataRows.Clear();
                                 }
                             }
                             else

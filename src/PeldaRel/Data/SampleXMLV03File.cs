@@ -377,12 +377,10 @@ namespace PeldaRel.Data
 						if (makeDataTbl == mElemData)
 						{
 							AddDisplayElementRows(mElemDataRows, mElemTbl);
-							mElemDataRows.Clear();
 						}
 						else
 						{
 							AddDisplayElementRows(mSingleDataRows, mSingleTbl);
-							mSingleDataRows.Clear();
 						}
 					}
 
